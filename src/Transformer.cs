@@ -1,10 +1,12 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Text;
 using System.Threading;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Xsl;
+using torneTec.TargetLink.StylesheetTransformer;
 
 namespace torneTec.TargetLink.Xcg
 {
@@ -31,10 +33,22 @@ namespace torneTec.TargetLink.Xcg
         private string m_Config;
         private int m_iLineLength;
         private int m_iMaximumIndent;
+        private string m_strOutputBaseDir;
+        private Exception m_raisedException;
+        private ThreadSaveMessageServer m_messageServer;
+        private ILogger m_logger;
+        private Stack m_transformerPool;
+        private AutoResetEvent m_transformerPushEvent;
 
-        public Transformer(int index, ManualResetEvent doneEvent, string styleSheet)
+        /// <summary>
+        /// The transformer reports its problems to messageServer and logger (null: no log), and
+        /// pushes itself onto transformerPool, setting transformerPushEvent, whenever it is free.
+        /// </summary>
+        public Transformer(int index, ManualResetEvent doneEvent, string styleSheet, ThreadSaveMessageServer messageServer,
+                           ILogger logger, Stack transformerPool, AutoResetEvent transformerPushEvent)
         {
             m_strFile = String.Empty;
+            m_strOutputBaseDir = String.Empty;
             m_strXml = String.Empty;
             m_strTab = string.Empty;
             m_Code = string.Empty;
@@ -43,6 +57,10 @@ namespace torneTec.TargetLink.Xcg
             m_ev = doneEvent;
             m_strName = styleSheet;
             m_bWithLineLen = true;
+            m_messageServer = messageServer;
+            m_logger = logger;
+            m_transformerPool = transformerPool;
+            m_transformerPushEvent = transformerPushEvent;
 
             m_TLUri = string.Empty;
             m_Config = string.Empty;
@@ -64,10 +82,27 @@ namespace torneTec.TargetLink.Xcg
             set { m_strFile = value; }
         }
 
-        public string Xml
+        public string XmlBuffer
         {
             get { return m_strXml; }
             set { m_strXml = value; }
+        }
+
+        /// <summary>
+        /// Folder the output file name is joined to; the output must stay inside it.
+        /// </summary>
+        public string OutputBaseDir
+        {
+            get { return m_strOutputBaseDir; }
+            set { m_strOutputBaseDir = value; }
+        }
+
+        /// <summary>
+        /// The exception that ended the initialization, or null when the transformer is usable.
+        /// </summary>
+        public Exception RaisedException
+        {
+            get { return m_raisedException; }
         }
 
         public int TransformerNumber
@@ -170,6 +205,23 @@ namespace torneTec.TargetLink.Xcg
             }
         }
 
+        /// <summary>
+        /// Work item of the pool: an exception that escapes the initialization is kept in
+        /// RaisedException, and the transformer is still made available.
+        /// </summary>
+        public void InitializeTransformerNoException(object unused)
+        {
+            try
+            {
+                InitializeTransformer(unused);
+            }
+            catch (Exception e)
+            {
+                m_raisedException = e;
+                PushToPool();
+            }
+        }
+
         public void InitializeTransformer(object unused)
         {
 
@@ -263,14 +315,14 @@ namespace torneTec.TargetLink.Xcg
             if (bDoLog)
             {
                 System.Diagnostics.Trace.WriteLine(strLogText);
-                PipeServer.ThreadSafeErrorMessages.Add(strLogText);
+                ReportProblem(strLogText);
             }
 
             // Registering the instance makes it available to take jobs; the stack count therefore
             // grows by one for each initialized transformer.
-            PipeServer.ThreadSafeTransformers.Push(this);
+            PushToPool();
             System.Diagnostics.Trace.WriteLine(string.Format("Transformer: {0}  von {1} Started ", TransformerNumber,
-                (PipeServer.ThreadSafeTransformers.Count)));
+                (m_transformerPool.Count)));
         }
 
         public void DoXmlTrafo(object unused)
@@ -288,10 +340,39 @@ namespace torneTec.TargetLink.Xcg
             // stale input. Setting the event before the push means a waiter can wake up before
             // this worker is back on the stack.
             FileName = string.Empty;
-            Xml = string.Empty;
+            XmlBuffer = string.Empty;
             DoneEvent.Set();
 
-            PipeServer.ThreadSafeTransformers.Push(this);
+            PushToPool();
+        }
+
+        /// <summary>
+        /// Debug mode: runs only the line-length processing of a C file into GetOutputPath().
+        /// </summary>
+        public void ProcessLineLength(string cFileName)
+        {
+            using (StreamReader reader = new StreamReader(cFileName, true))
+            {
+                char[] code = reader.ReadToEnd().ToCharArray();
+                using (StreamWriter resultWriter = new StreamWriter(GetOutputPath(), false, reader.CurrentEncoding))
+                {
+                    TlCLineLengthPostProcessor processor = new TlCLineLengthPostProcessor(LineLength, MaxIndent, reader.CurrentEncoding, Tab);
+                    processor.Process(code, code.Length, resultWriter);
+                }
+            }
+        }
+
+        private void PushToPool()
+        {
+            m_transformerPool.Push(this);
+            m_transformerPushEvent.Set();
+        }
+
+        // Sends a problem to the message server, for FINISH, and to the log.
+        private void ReportProblem(string text)
+        {
+            m_messageServer.AddMessage(new XSL_TRANSFORMATION_PROBLEM(FileName, text));
+            m_logger?.LogError("Transformer", text);
         }
 
         //--------------------------------------------
@@ -301,7 +382,7 @@ namespace torneTec.TargetLink.Xcg
         {
             string strLogText = "Error occurred while transforming " + FileName + "\n";
             bool bDoLog = false;
-            // Expected I/O, path and XSLT errors are logged to the shared list and not rethrown,
+            // Expected I/O, path and XSLT errors are reported by ReportProblem and not rethrown,
             // so the worker thread survives a bad file. Other exception types, including
             // LineLengthException and the bare Exception thrown by validation outside the inner
             // catch, pass through to the caller.
@@ -359,18 +440,18 @@ namespace torneTec.TargetLink.Xcg
             if (bDoLog)
             {
                 System.Diagnostics.Trace.WriteLine(strLogText);
-                PipeServer.ThreadSafeErrorMessages.Add(strLogText);
+                ReportProblem(strLogText);
             }
         }
 
         private void Convert_LineLength()
         {
-            using (System.IO.StringReader sr = new System.IO.StringReader(Xml))
+            using (System.IO.StringReader sr = new System.IO.StringReader(XmlBuffer))
             {
                 using (XmlReader xr = XmlReader.Create(sr, xmlSettings))
                 {
-                    // Xml.Length is only an initial capacity hint; the stream grows as needed.
-                    using (System.IO.MemoryStream xslTrafoResult = new System.IO.MemoryStream(Xml.Length))
+                    // XmlBuffer.Length is only an initial capacity hint; the stream grows as needed.
+                    using (System.IO.MemoryStream xslTrafoResult = new System.IO.MemoryStream(XmlBuffer.Length))
                     {
                         // A transform failure is logged, and processing then still continues.
                         // Whatever partial output reached the buffer is post-processed and
@@ -383,7 +464,7 @@ namespace torneTec.TargetLink.Xcg
                         catch (System.ArgumentNullException ane)
                         {
                             System.Diagnostics.Trace.WriteLine(ane.Message);
-                            PipeServer.ThreadSafeErrorMessages.Add(ane.Message);
+                            ReportProblem(ane.Message);
                         }
                         catch (XsltException xe)
                         {
@@ -394,7 +475,7 @@ namespace torneTec.TargetLink.Xcg
                             if (null == innerException)
                                 innerException = xe;
                             System.Diagnostics.Trace.WriteLine("InnerException: " + innerException.Message);
-                            PipeServer.ThreadSafeErrorMessages.Add(innerException.Message);
+                            ReportProblem(innerException.Message);
                         }
                         catch (EncoderFallbackException efe)
                         {
@@ -402,12 +483,12 @@ namespace torneTec.TargetLink.Xcg
                             innerExceptionMessage = efe.Message;
                             innerExceptionMessage += " Currently used code page: " + outputEncoding.BodyName + ".";
                             System.Diagnostics.Trace.WriteLine(innerExceptionMessage);
-                            PipeServer.ThreadSafeErrorMessages.Add(innerExceptionMessage);
+                            ReportProblem(innerExceptionMessage);
                         }
                         catch (Exception e)
                         {
                             System.Diagnostics.Trace.WriteLine(e.Message);
-                            PipeServer.ThreadSafeErrorMessages.Add(e.Message);
+                            ReportProblem(e.Message);
                         }
 
                         // The output file is opened, and an existing file overwritten, only after
@@ -461,7 +542,7 @@ namespace torneTec.TargetLink.Xcg
         // Builds the output path and makes sure it stays inside the output base directory.
         private string GetOutputPath()
         {
-            string baseDir = PipeServer.OutputBaseDir;
+            string baseDir = OutputBaseDir;
             string outputPath = baseDir + FileName;
             bool baseEmpty = string.IsNullOrEmpty(baseDir);
             // An empty base directory means the current directory. A trailing separator is kept so
@@ -494,7 +575,7 @@ namespace torneTec.TargetLink.Xcg
                 evArgs.Exception.LinePosition,
                 evArgs.Exception.Message);
             System.Diagnostics.Trace.WriteLine(String.Format("Validation Error: {0}", message));
-            PipeServer.ThreadSafeErrorMessages.Add(message);
+            ReportProblem(message);
             // Throwing aborts reading at the first validation warning or error. The message is
             // already recorded, so the exception needs no text. Outside the transform's own catch,
             // this exception is not among those caught by Convert.
@@ -503,7 +584,7 @@ namespace torneTec.TargetLink.Xcg
 
         private void Convert_NoLineLength()
         {
-            using (System.IO.StringReader sr = new System.IO.StringReader(Xml))
+            using (System.IO.StringReader sr = new System.IO.StringReader(XmlBuffer))
             {
                 using (XmlReader xr = XmlReader.Create(sr, xmlSettings))
                 {
