@@ -49,19 +49,19 @@ namespace torneTec.TargetLink.Xcg
         /// outputDirectory, the result file is stored here, if not given the directory of the input-file is used
         /// </summary>
         [System.ComponentModel.DefaultValueAttribute("")]
-        public static string OutputBaseDir { get; private set; }
+        public static string OutputBaseDir { get; private set; } = "";
         [System.ComponentModel.DefaultValueAttribute(100)]
-        private static int LineLength { get; set; }
+        private static int LineLength { get; set; } = 100;
         [System.ComponentModel.DefaultValueAttribute(14)]
-        private static int MaxIndent { get; set; }
+        private static int MaxIndent { get; set; } = 14;
         [System.ComponentModel.DefaultValueAttribute("")]
-        private static string TLUri { get; set; }
+        private static string TLUri { get; set; } = "";
         [System.ComponentModel.DefaultValueAttribute("")]
-        private static string CodeSchema { get; set; }
+        private static string CodeSchema { get; set; } = "";
         [System.ComponentModel.DefaultValueAttribute("")]
-        private static string ConfigSchema { get; set; }
+        private static string ConfigSchema { get; set; } = "";
         [System.ComponentModel.DefaultValueAttribute("   ")]
-        private static string Tab { get; set; }
+        private static string Tab { get; set; } = "   ";
 
         /// <summary>
         /// Watchdog: polls the parent every 50 ms and exits the process once the parent is gone, so
@@ -353,10 +353,10 @@ namespace torneTec.TargetLink.Xcg
                 LoggerInstance?.LogError("NTPServer::SetBaseDir", "Base directory is null.");
                 throw new FileNotFoundException();
             }
-            // Ensures a trailing backslash so file names can be appended directly.
-            if (OutputBaseDir.EndsWith("\\", StringComparison.OrdinalIgnoreCase) == false)
+            // Ensures a trailing directory separator so file names can be appended directly.
+            if (OutputBaseDir.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase) == false)
             {
-                OutputBaseDir = OutputBaseDir + "\\";
+                OutputBaseDir = OutputBaseDir + Path.DirectorySeparatorChar;
             }
             sw.WriteLine("OK");
             LoggerInstance?.LogNote("SetBaseDir", OutputBaseDir);
@@ -633,6 +633,7 @@ namespace torneTec.TargetLink.Xcg
                                 catch ( XmlSchemaException ex)
                                 {
                                     LoggerInstance?.LogException("ProcessPipeStreams::FILE", "Exception", ex);
+                                    ThreadSafeTransformerPool.Push(dt);
                                     if (!xmlParsed)
                                     {
                                         ThreadSaveMessageServer.getInstance().AddMessage(new XSL_TRANSFORMATION_PROBLEM(dt.FileName, ex.Message));

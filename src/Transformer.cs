@@ -309,13 +309,13 @@ namespace torneTec.TargetLink.Xcg
                 bDoLog = true;
                 strLogText += xmle.ToString();
             }
-            // A failed load is only logged. The instance is still pushed as available, with xslt
-            // left unloaded and outputEncoding possibly null, so later jobs on it fail inside
-            // Convert.
+            // A failed load is logged and thrown, so the instance is never pushed with xslt left
+            // unloaded; InitializeTransformerNoException keeps the exception for the FILE command.
             if (bDoLog)
             {
                 System.Diagnostics.Trace.WriteLine(strLogText);
-                ReportProblem(strLogText);
+                m_logger?.LogError("Transformer", strLogText);
+                throw new StylesheetTrafoException(strLogText);
             }
 
             // Registering the instance makes it available to take jobs; the stack count therefore
@@ -459,7 +459,13 @@ namespace torneTec.TargetLink.Xcg
                         // file.
                         try
                         {
-                            xslt.Transform(xr, null, xslTrafoResult);
+                            // The post-processor expects CRLF, whatever the platform's new line.
+                            XmlWriterSettings trafoSettings = xslt.OutputSettings.Clone();
+                            trafoSettings.NewLineChars = "\r\n";
+                            using (XmlWriter trafoWriter = XmlWriter.Create(xslTrafoResult, trafoSettings))
+                            {
+                                xslt.Transform(xr, null, trafoWriter);
+                            }
                         }
                         catch (System.ArgumentNullException ane)
                         {
