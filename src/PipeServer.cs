@@ -164,9 +164,9 @@ namespace torneTec.TargetLink.Xcg
 
             if (!string.IsNullOrEmpty(CommandLineParser.Instance.debugTLRoot))
             {
-                // The root is joined by plain concatenation, so it must end with a backslash.
-                string sourceSchema = CommandLineParser.Instance.debugTLRoot + "Matlab\\Tl\\XML\\CodeGen\\Schemas\\TL_CSourceCode.xsd";
-                string configSchema = CommandLineParser.Instance.debugTLRoot + "Matlab\\Tl\\XML\\CodeGen\\Schemas\\TL_CConfig.xsd";
+                // The root is joined by plain concatenation, so it must end with a directory separator.
+                string sourceSchema = CommandLineParser.Instance.debugTLRoot + Path.Combine("Matlab", "Tl", "XML", "CodeGen", "Schemas", "TL_CSourceCode.xsd");
+                string configSchema = CommandLineParser.Instance.debugTLRoot + Path.Combine("Matlab", "Tl", "XML", "CodeGen", "Schemas", "TL_CConfig.xsd");
                 Console.WriteLine("Setting Schema:");
                 Console.WriteLine("CSourceCode: " + sourceSchema);
                 Console.WriteLine("CConfig    : " + configSchema);

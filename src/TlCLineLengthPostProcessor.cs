@@ -160,10 +160,10 @@ namespace torneTec.TargetLink.Xcg
                         if ((-1 != maxReasonableIndent) && (numOfIndentBlanks > maxBlanks))
                         {
                             // max indentation might be violated!
-                            numOfIndentBlanks = maxBlanks;
-                            // This adjustment is always zero, because numOfIndentBlanks was just
-                            // set equal to maxBlanks.
+                            // The line start moves by the blanks taken away, so the rest of the
+                            // line is measured from the capped indent.
                             lastPositionOfLastNewlinePlusOne = lastPositionOfLastNewlinePlusOne + (numOfIndentBlanks - maxBlanks);
+                            numOfIndentBlanks = maxBlanks;
                         }
                     }
                 } // end if indentation at line start detected

@@ -351,7 +351,8 @@ namespace torneTec.TargetLink.Xcg
         /// </summary>
         public void ProcessLineLength(string cFileName)
         {
-            using (StreamReader reader = new StreamReader(cFileName, true))
+            // The output keeps the input's encoding, and its byte order mark only if it had one.
+            using (StreamReader reader = new StreamReader(cFileName, new UTF8Encoding(false), true))
             {
                 char[] code = reader.ReadToEnd().ToCharArray();
                 using (StreamWriter resultWriter = new StreamWriter(GetOutputPath(), false, reader.CurrentEncoding))
