@@ -603,6 +603,9 @@ namespace torneTec.TargetLink.Xcg
                                     string s =
                                     "Filesize " + dt.FileName + " too big for transformation.\n" + ex.Message + "\n";
                                     ThreadSaveMessageServer.getInstance().AddMessage(new XSL_TRANSFORMATION_PROBLEM(dt.FileName, s));
+                                    // The document was not read, so the file is skipped.
+                                    ThreadSafeTransformerPool.Push(dt);
+                                    break;
                                 }
                                 // A transformer that failed before is put back and the file is
                                 // skipped; only the first error of a session is reported.
@@ -630,7 +633,8 @@ namespace torneTec.TargetLink.Xcg
                                     dt.DoneEvent.Reset();
                                     ThreadPool.QueueUserWorkItem(new WaitCallback(dt.DoXmlTrafo));
                                 }
-                                catch ( XmlSchemaException ex)
+                                // A schema that cannot be read or built fails this FILE only.
+                                catch (Exception ex)
                                 {
                                     LoggerInstance?.LogException("ProcessPipeStreams::FILE", "Exception", ex);
                                     ThreadSafeTransformerPool.Push(dt);

@@ -184,6 +184,9 @@ namespace torneTec.TargetLink.Xcg
                 }
                 else
                 {
+                    // Cleared first, so that after a schema set failed to build, the next call
+                    // with the same values builds it again instead of keeping the old settings.
+                    xmlSettings = null;
                     m_Code = code;
                     m_Config = config;
                     m_TLUri = uri;
@@ -386,7 +389,8 @@ namespace torneTec.TargetLink.Xcg
             // Expected I/O, path and XSLT errors are reported by ReportProblem and not rethrown,
             // so the worker thread survives a bad file. Other exception types, including
             // LineLengthException and the bare Exception thrown by validation outside the inner
-            // catch, pass through to the caller.
+            // catch, pass through to the caller in debug mode; on a pool thread, where nothing
+            // above catches them and the process would end, they are reported as well.
             try
             {
                 if (m_bWithLineLen == true)
@@ -437,6 +441,11 @@ namespace torneTec.TargetLink.Xcg
             {
                 bDoLog = true;
                 strLogText += xe.ToString();
+            }
+            catch (Exception e) when (Thread.CurrentThread.IsThreadPoolThread)
+            {
+                bDoLog = true;
+                strLogText += e.ToString();
             }
             if (bDoLog)
             {
@@ -585,7 +594,7 @@ namespace torneTec.TargetLink.Xcg
             ReportProblem(message);
             // Throwing aborts reading at the first validation warning or error. The message is
             // already recorded, so the exception needs no text. Outside the transform's own catch,
-            // this exception is not among those caught by Convert.
+            // Convert catches this exception only on a pool thread.
             throw new Exception();
         }
 

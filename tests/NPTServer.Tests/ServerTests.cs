@@ -142,6 +142,13 @@ namespace NPTServer.Tests
                     Assert.Equal("OK", session.Read());
                     Assert.Empty(ReadUntilOk(session));
 
+                    // A deep comment with a word longer than the line fails the post-processor; the
+                    // file is reported, and the server goes on.
+                    session.Send("LineLength", "60", "FILE", "f.c", "<SourceFile xmlns=\"http://www.tornetec.example/TargetLink\" name=\"f.c\"><Line>"
+                        + new string(' ', 30) + "// see " + new string('p', 70) + "</Line></SourceFile>", "FINISH");
+                    Assert.Equal("OK", session.Read());
+                    Assert.Equal(new[] { "f.c" }, ReadUntilOk(session));
+
                     // The schemas are not in this namespace: each FILE fails, and its transformer
                     // is put back, so more FILEs than transformers still end.
                     string schemas = Path.Combine(ServerProcess.RepoRoot, "stubs/tlroot/Matlab/Tl/XML/CodeGen/Schemas/");
@@ -156,6 +163,14 @@ namespace NPTServer.Tests
                         Assert.Equal("OK", session.Read());
                     }
                     Assert.Equal(new[] { "e0.c" }, ReadUntilOk(session));
+                    // A transformer put back after the failure does not take the file unvalidated.
+                    Assert.Empty(Directory.GetFiles(outDir, "e*.c"));
+
+                    // A missing schema file fails the FILE in the same way, and the session goes on;
+                    // its first problem was reported already.
+                    session.Send("CodeSchema", schemas + "missing.xsd", "FILE", "m.c", document, "FINISH");
+                    Assert.Equal("OK", session.Read());
+                    Assert.Empty(ReadUntilOk(session));
                 }
                 finally
                 {
