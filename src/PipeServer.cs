@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.Pipes;
-using System.Xml.Schema;
 using torneTec.TargetLink.StylesheetTransformer;
 
 namespace torneTec.TargetLink.Xcg
