@@ -517,7 +517,7 @@ namespace torneTec.TargetLink.Xcg
         {
             String line = String.Empty;
             bool loopContinue = true;
-            bool xmlParsed = false;
+            bool problemReported = false;
 
             LoggerInstance?.LogNote("ProcessPipeStreams", "Processing stream.");
             try
@@ -611,10 +611,10 @@ namespace torneTec.TargetLink.Xcg
                                 if (dt.RaisedException != null)
                                 {
                                     ThreadSafeTransformerPool.Push(dt);
-                                    if (!xmlParsed)
+                                    if (!problemReported)
                                     {
                                         ThreadSaveMessageServer.getInstance().AddMessage(new XSL_TRANSFORMATION_PROBLEM(dt.FileName, dt.RaisedException.Message));
-                                        xmlParsed = true;
+                                        problemReported = true;
                                     }
                                     // Leaves the switch only; the command loop goes on.
                                     break;
@@ -637,10 +637,10 @@ namespace torneTec.TargetLink.Xcg
                                 {
                                     LoggerInstance?.LogException("ProcessPipeStreams::FILE", "Exception", ex);
                                     ThreadSafeTransformerPool.Push(dt);
-                                    if (!xmlParsed)
+                                    if (!problemReported)
                                     {
                                         ThreadSaveMessageServer.getInstance().AddMessage(new XSL_TRANSFORMATION_PROBLEM(dt.FileName, ex.Message));
-                                        xmlParsed = true;
+                                        problemReported = true;
                                     }
                                 }
                             }
