@@ -599,9 +599,7 @@ namespace torneTec.TargetLink.Xcg
         // Function writes single char c to writer stream
         private void WriteChar(char charToWrite, StreamWriter writer)
         {
-            string singleChar = string.Empty;
-            singleChar += charToWrite;
-            writer.Write(singleChar);
+            writer.Write(charToWrite);
         }
 
         private void WriteWhitespace(long startPosition, long nextTokenPosition)

@@ -515,10 +515,8 @@ namespace torneTec.TargetLink.Xcg
                             // PostProcessing //
                             TlCLineLengthPostProcessor processor;
                             char[] strResult = null;
-                            string strTab = Tab;
                             int xslTrafoResultBufferPosition = 0;
                             int strResultLength = 0;
-                            long xslTrafoResultLength = xslTrafoResult.Length;
 
                             // determine length of charArray for result of line length processing (input of line length processing)
                             strResultLength = (xslt.OutputSettings.Encoding.GetCharCount(
@@ -547,7 +545,7 @@ namespace torneTec.TargetLink.Xcg
 
                             // Only the length of Tab matters to the post-processor; it is used as
                             // the width of one indent step.
-                            processor = new TlCLineLengthPostProcessor(LineLength, MaxIndent, outputEncoding, strTab);
+                            processor = new TlCLineLengthPostProcessor(LineLength, MaxIndent, outputEncoding, Tab);
                             processor.Process(strResult, xslTrafoResultBufferPosition, resultWriter);
                         }
                     }
